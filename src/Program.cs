@@ -1,0 +1,10 @@
+namespace Ozeki
+{
+    public class Program
+    {
+        static void Main(string[] args)
+        {
+            OzProgram.Start(args);
+        }
+    }
+}
