@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using Ozeki;
@@ -10,10 +11,12 @@ namespace VelveFen.Tests
     // A copy of the built exe in a new folder of plain characters, with its own Data and Logs.
     public sealed class ExeCopy : IDisposable
     {
-        public readonly string Dir = Path.Combine("/tmp", "velvefen." + Path.GetRandomFileName());
+        public readonly string Root = Path.Combine("/tmp", "velvefen." + Path.GetRandomFileName());
+        public readonly string Dir;
 
-        public ExeCopy()
+        public ExeCopy(string folder = "")
         {
+            Dir = Path.Combine(Root, folder);
             Directory.CreateDirectory(Dir);
             File.Copy(typeof(OzMain).Assembly.Location, Exe);
         }
@@ -64,9 +67,65 @@ namespace VelveFen.Tests
             return condition();
         }
 
+        public static string Sh(string command)
+        {
+            var info = new ProcessStartInfo("/bin/bash", "-c \"" + command.Replace("\"", "\\\"") + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            using (var process = Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
+
+        // What `service --status-all` shows for the init script: "+", "-", or null when it is not listed.
+        public static string Status(string name)
+        {
+            string line = Sh("service --status-all 2>/dev/null").Split('\n').FirstOrDefault(l => l.EndsWith("]  " + name));
+            return line == null ? null : line.Substring(3, 1);
+        }
+
+        public static void RemoveService(string name)
+        {
+            Sh("service " + name + " stop; update-rc.d -f " + name + " remove; rm -f /etc/init.d/" + name + " /run/" + name + ".pid");
+        }
+
         public void Dispose()
         {
-            try { Directory.Delete(Dir, true); } catch { }
+            Sh("pkill -f '" + Root + "/'");
+            try { Directory.Delete(Root, true); } catch { }
+        }
+    }
+
+    // A console run of the watchdog, which Enter ends.
+    public sealed class ConsoleRun : IDisposable
+    {
+        private readonly StringBuilder output = new StringBuilder();
+        private readonly Process process;
+
+        public ConsoleRun(ExeCopy exe, params string[] args)
+        {
+            process = exe.Start(output, args);
+        }
+
+        public string Screen { get { lock (output) return output.ToString(); } }
+
+        public bool Stop()
+        {
+            process.StandardInput.WriteLine();
+            bool exited = process.WaitForExit(30000);
+            if (exited) process.WaitForExit();
+            return exited;
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited && !Stop()) process.Kill();
+            process.Dispose();
         }
     }
 }

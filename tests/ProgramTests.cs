@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -28,26 +27,15 @@ namespace VelveFen.Tests
             {
                 foreach (bool debug in new[] { false, true })
                 {
-                    var output = new StringBuilder();
-                    Func<string> screen = () => { lock (output) return output.ToString(); };
-                    using (var process = exe.Start(output, "/run", debug ? "/debug" : ""))
+                    using (var run = new ConsoleRun(exe, "/run", debug ? "/debug" : ""))
                     {
-                        try
-                        {
-                            Assert.True(ExeCopy.WaitFor(() => screen().Contains("Using directory"), 30));
-                            Thread.Sleep(1000);
-                            process.StandardInput.WriteLine();
-                            Assert.True(process.WaitForExit(30000));
-                            process.WaitForExit();
-                        }
-                        finally
-                        {
-                            if (!process.HasExited) process.Kill();
-                        }
+                        Assert.True(ExeCopy.WaitFor(() => run.Screen.Contains("Using directory"), 30));
+                        Thread.Sleep(1000);
+                        Assert.True(run.Stop());
+                        Assert.Contains("Main process started", run.Screen);
+                        Assert.Contains("Main process stopping", run.Screen);
+                        Assert.Equal(debug, run.Screen.Contains(" DEBU "));
                     }
-                    Assert.Contains("Main process started", screen());
-                    Assert.Contains("Main process stopping", screen());
-                    Assert.Equal(debug, screen().Contains(" DEBU "));
                 }
                 Assert.Contains("Main process started", exe.Log);
             }
