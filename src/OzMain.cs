@@ -27,12 +27,16 @@ namespace Ozeki
 
             // for tests and builds skip boot process check
             if (skipBootDelay())
+            {
+                _isBootCompleted = true;
                 return false;
+            }
 
             // turn off delay after 5 minutes
             if (DateTime.Now - StartupTime < TimeSpan.FromMinutes(5))
                 return true;
 
+            _isBootCompleted = true;
             return false;
         }
 

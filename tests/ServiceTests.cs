@@ -176,5 +176,30 @@ namespace VelveFen.Tests
                 }
             }
         }
+
+        [Fact]
+        public void SkipBootDelayKeepsTheTimedChecksRunning()
+        {
+            using (var watchdog = new ExeCopy())
+            using (var binary = installWatched(watchdog, "VfTimedTest", false))
+            {
+                try
+                {
+                    string skip = Path.Combine(watchdog.Dir, "Data", "SkipBootDelay");
+                    File.WriteAllText(skip, "");
+                    using (new ConsoleRun(watchdog, "/run"))
+                    {
+                        Assert.True(ExeCopy.WaitFor(() => !File.Exists(skip) && ExeCopy.Status("vftimedtest") == "+", 30));
+                        ExeCopy.Sh("pkill -f '" + binary.Exe + "'");
+                        Assert.True(ExeCopy.WaitFor(() => ExeCopy.Status("vftimedtest") == "-", 10));
+                        Assert.True(ExeCopy.WaitFor(() => ExeCopy.Status("vftimedtest") == "+", 40));
+                    }
+                }
+                finally
+                {
+                    ExeCopy.RemoveService("vftimedtest");
+                }
+            }
+        }
     }
 }
