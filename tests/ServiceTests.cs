@@ -65,7 +65,7 @@ namespace VelveFen.Tests
             {
                 try
                 {
-                    // %OZEKI% stands for the exe's folder less its trailing WatchDog folder.
+                    // The placeholder stands for the exe's folder less its trailing WatchDog folder.
                     string binary = Path.Combine(watchdog.Root, "Service", "VelveFen.exe");
                     Directory.CreateDirectory(Path.GetDirectoryName(binary));
                     File.Copy(watchdog.Exe, binary);
