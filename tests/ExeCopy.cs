@@ -67,36 +67,21 @@ namespace VelveFen.Tests
             return condition();
         }
 
-        public static string Sh(string command)
-        {
-            var info = new ProcessStartInfo("/bin/bash", "-c \"" + command.Replace("\"", "\\\"") + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            using (var process = Process.Start(info))
-            {
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return output;
-            }
-        }
-
         // What `service --status-all` shows for the init script: "+", "-", or null when it is not listed.
         public static string Status(string name)
         {
-            string line = Sh("service --status-all 2>/dev/null").Split('\n').FirstOrDefault(l => l.EndsWith("]  " + name));
+            string line = OzLinuxServiceManager.RunBashCommand("service --status-all 2>/dev/null").Split('\n').FirstOrDefault(l => l.EndsWith("]  " + name));
             return line == null ? null : line.Substring(3, 1);
         }
 
         public static void RemoveService(string name)
         {
-            Sh("service " + name + " stop; update-rc.d -f " + name + " remove; rm -f /etc/init.d/" + name + " /run/" + name + ".pid");
+            OzLinuxServiceManager.RunBashCommand("service " + name + " stop; update-rc.d -f " + name + " remove; rm -f /etc/init.d/" + name + " /run/" + name + ".pid");
         }
 
         public void Dispose()
         {
-            Sh("pkill -f '" + Root + "/'");
+            OzLinuxServiceManager.RunBashCommand("pkill -f '" + Root + "/'");
             try { Directory.Delete(Root, true); } catch { }
         }
     }

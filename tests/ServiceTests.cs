@@ -101,7 +101,7 @@ namespace VelveFen.Tests
                     {
                         Assert.True(ExeCopy.WaitFor(() => ExeCopy.Status("ozekikeeptest") == "+", 30));
                         Thread.Sleep(12000);
-                        ExeCopy.Sh("pkill -f '" + binary.Exe + "'");
+                        OzLinuxServiceManager.RunBashCommand("pkill -f '" + binary.Exe + "'");
                         Assert.True(ExeCopy.WaitFor(() => ExeCopy.Status("ozekikeeptest") == "-", 10));
                         Assert.True(ExeCopy.WaitFor(() => ExeCopy.Status("ozekikeeptest") == "+", 30));
                     }
@@ -162,7 +162,7 @@ namespace VelveFen.Tests
                     using (new ConsoleRun(watchdog, "/run", "/debug"))
                     {
                         Thread.Sleep(12000);
-                        ExeCopy.Sh("service ozekimonitortest stop");
+                        OzLinuxServiceManager.RunBashCommand("service ozekimonitortest stop");
                         Assert.True(ExeCopy.WaitFor(() => watchdog.Log.Contains("Service state change for service OzekiMonitorTest. Stopped"), 30));
                         Assert.True(ExeCopy.WaitFor(() => ExeCopy.Status("ozekimonitortest") == "+", 30));
                         Assert.True(ExeCopy.WaitFor(() => !Directory.Exists(install), 10));
@@ -190,7 +190,7 @@ namespace VelveFen.Tests
                     using (new ConsoleRun(watchdog, "/run"))
                     {
                         Assert.True(ExeCopy.WaitFor(() => !File.Exists(skip) && ExeCopy.Status("vftimedtest") == "+", 30));
-                        ExeCopy.Sh("pkill -f '" + binary.Exe + "'");
+                        OzLinuxServiceManager.RunBashCommand("pkill -f '" + binary.Exe + "'");
                         Assert.True(ExeCopy.WaitFor(() => ExeCopy.Status("vftimedtest") == "-", 10));
                         Assert.True(ExeCopy.WaitFor(() => ExeCopy.Status("vftimedtest") == "+", 40));
                     }
