@@ -62,14 +62,16 @@ namespace Ozeki
 
             process.WaitForExit();
 
-            return process.ExitCode;
+            var exitCode = process.ExitCode;
+            process.Dispose();
+            return exitCode;
         }
         
         public void OzExecuteAndWait(string inCommand, string inParams)
         {
             var processInfo = new ProcessStartInfo
                               { UseShellExecute = true, Arguments = inParams, FileName = inCommand };
-            Process.Start(processInfo).WaitForExit();
+            using (var process = Process.Start(processInfo)) process.WaitForExit();
         }
         
         public static string OzExecuteAndLog(string inCommand, string inParams, int timeout=Int32.MaxValue, bool errorLog = true)
@@ -91,15 +93,15 @@ namespace Ozeki
             
             using(var p = Process.Start(pStartInfo)) 
             {
-                var output = p.StandardOutput.ReadToEnd();
-                var error = p.StandardError.ReadToEnd();
+                var output = p.StandardOutput.ReadToEndAsync();
+                var error = p.StandardError.ReadToEndAsync();
 
                 if(!p.WaitForExit(timeout))
                 {
                     try { p.Kill(); } catch {}
                 }
                 
-                return errorLog ? output + Environment.NewLine + error : output;
+                return errorLog ? output.Result + Environment.NewLine + error.Result : output.Result;
             }
         }
         
@@ -132,7 +134,7 @@ namespace Ozeki
                 {
                     if (e.Data != null)
                     {
-                        ret.AppendLine(e.Data);
+                        lock (ret) ret.AppendLine(e.Data);
                     }
                 };
             }
@@ -141,7 +143,7 @@ namespace Ozeki
             {
                 if (e.Data != null)
                 {
-                    ret.AppendLine(e.Data);
+                    lock (ret) ret.AppendLine(e.Data);
                 }
             };
 
@@ -155,7 +157,12 @@ namespace Ozeki
             {
                 try { process.Kill(); } catch { } 
             }
+            else
+            {
+                process.WaitForExit();
+            }
 
+            process.Dispose();
             return ret.ToString();
         }
         
