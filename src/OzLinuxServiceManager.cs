@@ -62,6 +62,8 @@ namespace Ozeki
         {
             var serviceNameLower = service.ServiceName.ToLowerInvariant();
             var content = CreateServiceScript(service);
+            if (content == null)
+                throw new InvalidOperationException("Resource service_template not found.");
             var servicePath = Path.Combine("/etc", "init.d", serviceNameLower);
             WriteTextOnLinux(servicePath, content);
             RunBashCommand($"chmod +x {QuoteArgument(servicePath)}");
@@ -150,7 +152,7 @@ namespace Ozeki
             }
             serviceName = serviceNameMatch.Groups[1].Value;
             
-            var binaryPathRegex = new Regex("BINARY_PATH" + "=(([a-zA-Z0-9\\."  +Path.DirectorySeparatorChar+"]*))" );
+            var binaryPathRegex = new Regex("BINARY_PATH" + "='(([^'\n]*))" );
             var binaryPathMatch =  binaryPathRegex.Match(serviceScript);
             if (!binaryPathMatch.Success)
             {
@@ -186,7 +188,7 @@ namespace Ozeki
         {
             var serviceNameLower = service.ServiceName.ToLowerInvariant();
 
-            var pattern = QuoteArgument($".{{8,8}}{serviceNameLower}$");
+            var pattern = QuoteArgument($"^.{{8,8}}{serviceNameLower}$");
             var result = RunBashCommand($"service --status-all | grep -E {pattern}");
 
             

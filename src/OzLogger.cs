@@ -13,7 +13,7 @@ namespace Ozeki
 
     public static class OzLogger
     {
-        private static Object _logLock;
+        private static Object _logLock = new object();
         private static bool _loggingDisabled;
 
         private static bool delteNeeded = false;

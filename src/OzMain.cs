@@ -14,7 +14,7 @@ namespace Ozeki
     {
         private static bool _isBootCompleted = false;
 
-        private static List<string> _runOnceCreated;
+        private static List<string> _runOnceCreated = new List<string>();
 
         /*
          * Exclude from health checks for a while so that Ozeki services will not 
@@ -72,7 +72,7 @@ namespace Ozeki
                 return false;
 
             // do not start services which are being installed
-            if (File.Exists(Path.Combine(filename, ".lock")))
+            if (File.Exists(Path.Combine(dataDir, service, ".lock")))
                 return false;
 
             binaryPath = File.ReadAllText(filename);
@@ -115,7 +115,7 @@ namespace Ozeki
                 return false;
 
             // do not start services which are being installed
-            if (File.Exists(Path.Combine(filename, ".lock")))
+            if (File.Exists(Path.Combine(dataDir, service, ".lock")))
                 return false;
 
             binaryPath = File.ReadAllText(filename);
@@ -196,7 +196,7 @@ namespace Ozeki
             }
         }
 
-        private static Dictionary<string, int> checkAttempts;
+        private static Dictionary<string, int> checkAttempts = new Dictionary<string, int>();
 
         private static bool tooManyAttempts(string file)
         {
@@ -236,7 +236,7 @@ namespace Ozeki
         private static bool isFileTooOld(string file)
         {
             FileInfo info = new FileInfo(file);
-            return info.LastAccessTime < DateTime.Now.AddHours(1);
+            return info.LastAccessTime < DateTime.Now.AddHours(-1);
         }
 
         private static bool TryUpdate(OzWindowsService serviceClass)
@@ -394,9 +394,14 @@ namespace Ozeki
 
             healthCheckInProgress = true;
 
-            performHealthCheck();
-
-            healthCheckInProgress = false;
+            try
+            {
+                performHealthCheck();
+            }
+            finally
+            {
+                healthCheckInProgress = false;
+            }
         }
 
         private static void performHealthCheck()
@@ -478,10 +483,13 @@ namespace Ozeki
             {
                 OzLogger.Log(LogSource, LogLevel.Error, "Service startup failed: " + svc.ServiceName + ".");
 
-                if (!String.IsNullOrEmpty(svc.BinaryPath) && !RunOnceCreated.Contains(svc.BinaryPath))
+                lock (RunOnceCreated)
                 {
-                    RunOnceCreated.Add(svc.BinaryPath);
-                    createRunOnce(svc);
+                    if (!String.IsNullOrEmpty(svc.BinaryPath) && !RunOnceCreated.Contains(svc.BinaryPath))
+                    {
+                        RunOnceCreated.Add(svc.BinaryPath);
+                        createRunOnce(svc);
+                    }
                 }
             }
         }
@@ -585,18 +593,20 @@ namespace Ozeki
         {
             try
             {
-                FileStream stream = new FileStream(installTxtPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-                List<string> installTxtLinesNew;
-                renameFiles(OzFileManager.readTxtLines(stream), out installTxtLinesNew);
-                if (installTxtLinesNew.Count == 0) // everything was renamed
+                using (FileStream stream = new FileStream(installTxtPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
                 {
-                    stream.Close();
-                    Directory.Delete(installDir, true);
-                    return;
-                }
+                    List<string> installTxtLinesNew;
+                    renameFiles(OzFileManager.readTxtLines(stream), out installTxtLinesNew);
+                    if (installTxtLinesNew.Count == 0) // everything was renamed
+                    {
+                        stream.Close();
+                        Directory.Delete(installDir, true);
+                        return;
+                    }
 
-                OzFileManager.writeLinesToStream(stream, installTxtLinesNew);
-                stream.Close();
+                    OzFileManager.writeLinesToStream(stream, installTxtLinesNew);
+                    stream.Close();
+                }
             }
             catch (IOException) // if another process is busy doing renames with install.txt, try again in 10 seconds
             {

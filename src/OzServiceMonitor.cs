@@ -153,7 +153,8 @@ namespace Ozeki
 
             //To signal the exit of the timer.
             _manualEvent.Set();
-            _watcher.Dispose(_manualEvent);
+            _watcher.Dispose();
+            _manualEvent.Dispose();
             _lastState = null;
             _manualEvent = null;
             _watcher = null;
@@ -228,18 +229,20 @@ namespace Ozeki
         /// </summary>
         private void compareToLastStateAndRaiseEvent(Dictionary<string, OzServiceState> currentState)
         {
+            // Stop may clear _lastState during a poll; the poll then finishes against its current map.
+            var lastState = _lastState ?? currentState;
             foreach (var serviceEntry in currentState)
             {
                 var serviceName = serviceEntry.Key;
                 var svcState = serviceEntry.Value;
 
-                if (!_lastState.ContainsKey(serviceName))
+                if (!lastState.ContainsKey(serviceName))
                 {
                     raiseEvent(serviceEntry);
                 }
                 else
                 {
-                    if (_lastState[serviceName] != svcState)
+                    if (lastState[serviceName] != svcState)
                     {
                         raiseEvent(serviceEntry);
 

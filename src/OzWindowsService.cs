@@ -37,7 +37,7 @@ namespace Ozeki
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return (ServiceName + "|" + DisplayName).GetHashCode();
         }
     }
 

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.ServiceProcess;
 using System.Threading;
 using Ozeki;
 using Xunit;
@@ -37,7 +39,7 @@ namespace VelveFen.Tests
                     string script = File.ReadAllText("/etc/init.d/velvefen");
                     Assert.Contains("\nNAME=velvefen\n", script);
                     Assert.Contains("\nNAME_CC=VelveFen\n", script);
-                    Assert.Contains("\nBINARY_PATH=" + exe.Exe + "\n", script);
+                    Assert.Contains("\nBINARY_PATH='" + exe.Exe + "'\n", script);
 
                     exe.Run("/start");
                     Assert.True(ExeCopy.WaitFor(() => ExeCopy.Status("velvefen") == "+", 30));
@@ -76,7 +78,7 @@ namespace VelveFen.Tests
                     {
                         Assert.True(ExeCopy.WaitFor(() => ExeCopy.Status("vfregistertest") == "+", 60));
                     }
-                    Assert.Contains("\nBINARY_PATH=" + binary + "\n", File.ReadAllText("/etc/init.d/vfregistertest"));
+                    Assert.Contains("\nBINARY_PATH='" + binary + "'\n", File.ReadAllText("/etc/init.d/vfregistertest"));
                     Assert.False(File.Exists(dataFile(watchdog, "VfRegisterTest", "RunOnce")));
                     Assert.Equal(binary, File.ReadAllText(dataFile(watchdog, "VfRegisterTest", "Running")).Trim());
                     Assert.False(Directory.Exists(Path.Combine(watchdog.Dir, "Data", "VfEmptyTest")));
@@ -93,9 +95,14 @@ namespace VelveFen.Tests
         {
             using (var watchdog = new ExeCopy())
             using (var binary = installWatched(watchdog, "OzekiKeepTest", false))
+            using (installWatched(watchdog, "VfLockedTest", false))
             {
                 try
                 {
+                    // A folder holding a .lock is being installed: its service is neither started nor registered.
+                    File.WriteAllText(dataFile(watchdog, "VfLockedTest", ".lock"), "");
+                    File.WriteAllText(dataFile(watchdog, "VfLockedNewTest", "RunOnce"), binary.Exe);
+                    File.WriteAllText(dataFile(watchdog, "VfLockedNewTest", ".lock"), "");
                     Assert.Equal("-", ExeCopy.Status("ozekikeeptest"));
                     using (new ConsoleRun(watchdog, "/run"))
                     {
@@ -105,10 +112,14 @@ namespace VelveFen.Tests
                         Assert.True(ExeCopy.WaitFor(() => ExeCopy.Status("ozekikeeptest") == "-", 10));
                         Assert.True(ExeCopy.WaitFor(() => ExeCopy.Status("ozekikeeptest") == "+", 30));
                     }
+                    Assert.Equal("-", ExeCopy.Status("vflockedtest"));
+                    Assert.False(File.Exists("/etc/init.d/vflockednewtest"));
                 }
                 finally
                 {
                     ExeCopy.RemoveService("ozekikeeptest");
+                    ExeCopy.RemoveService("vflockedtest");
+                    ExeCopy.RemoveService("vflockednewtest");
                 }
             }
         }
@@ -200,6 +211,74 @@ namespace VelveFen.Tests
                     ExeCopy.RemoveService("vftimedtest");
                 }
             }
+        }
+
+        [Fact]
+        public void StatusIsThatOfTheNamedServiceAlone()
+        {
+            using (var binary = installWatched(null, "XVfSuffixTest", true))
+            {
+                try
+                {
+                    var service = new OzWindowsService { ServiceName = "VfSuffixTest", BinaryPath = binary.Exe };
+                    Assert.True(OzLinuxServiceManager.Instance.TryInstall(service));
+                    Assert.True(ExeCopy.WaitFor(() => ExeCopy.Status("xvfsuffixtest") == "+", 30));
+                    Assert.Equal(ServiceControllerStatus.Stopped, OzLinuxServiceManager.Instance.GetServiceStatus(service));
+                }
+                finally
+                {
+                    ExeCopy.RemoveService("xvfsuffixtest");
+                    ExeCopy.RemoveService("vfsuffixtest");
+                }
+            }
+        }
+
+        [Fact]
+        public void InitScriptGivesBackABinaryPathWithHyphensUnderscoresAndSpaces()
+        {
+            var service = new OzWindowsService { ServiceName = "VfPathTest", BinaryPath = "/opt/velve fen/my-service_1.exe" };
+            try
+            {
+                OzLinuxServiceManager.WriteTextOnLinux("/etc/init.d/vfpathtest", OzLinuxServiceManager.CreateServiceScript(service));
+                var queried = new OzWindowsService();
+                Assert.True(OzLinuxServiceManager.Instance.TryQueryConfig("VfPathTest", queried));
+                Assert.Equal(service.BinaryPath, queried.BinaryPath);
+            }
+            finally
+            {
+                File.Delete("/etc/init.d/vfpathtest");
+            }
+        }
+
+        [Fact]
+        public void MonitorStoppedByAHandlerFinishesThePollQuietly()
+        {
+            var monitor = new OzServiceMonitorLinux();
+            int events = 0;
+            monitor.OnServiceStateChange += (s, e) => { if (Interlocked.Increment(ref events) == 1) monitor.Stop(); };
+            try
+            {
+                monitor.Start();
+                Thread.Sleep(3000);
+                // New since the first poll: the second is compared after the first one's handler stopped the monitor.
+                foreach (string name in new[] { "OzekiRaceOneTest", "OzekiRaceTwoTest" })
+                    Assert.True(OzLinuxServiceManager.Instance.TryInstall(new OzWindowsService { ServiceName = name, BinaryPath = "/tmp/velvefen.race/VelveFen.exe" }));
+                Assert.True(ExeCopy.WaitFor(() => events == 2, 20));
+            }
+            finally
+            {
+                monitor.Stop();
+                ExeCopy.RemoveService("ozekiraceonetest");
+                ExeCopy.RemoveService("ozekiracetwotest");
+            }
+        }
+
+        [Fact]
+        public void EqualServicesHaveEqualHashCodes()
+        {
+            var first = new OzWindowsService { ServiceName = "VfHash", DisplayName = "VfHash" };
+            var second = new OzWindowsService { ServiceName = "VfHash", DisplayName = "VfHash" };
+            Assert.Single(new HashSet<OzWindowsService> { first, second });
         }
     }
 }
