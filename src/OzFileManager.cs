@@ -154,7 +154,7 @@ namespace Ozeki
 
         #endregion
 
-        #region "file access acitons"
+        #region "file access actions"
 
         public static bool Touch(string file, out string error)
         {

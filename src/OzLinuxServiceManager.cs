@@ -68,7 +68,7 @@ namespace Ozeki
             WriteTextOnLinux(servicePath, content);
             RunBashCommand($"chmod +x {QuoteArgument(servicePath)}");
             RunBashCommand($"update-rc.d {QuoteArgument(serviceNameLower)} defaults");
-            DeamonReload();
+            DaemonReload();
         }
         
         public static string CreateServiceScript (OzWindowsService service)
@@ -219,13 +219,13 @@ namespace Ozeki
         {
             var serviceNameLower = service.ServiceName.ToLowerInvariant();
             
-            DeamonReload();
+            DaemonReload();
             
             RunBashCommand($"service {QuoteArgument(serviceNameLower)} stop");
             
             RunBashCommand($"update-rc.d -f {QuoteArgument(serviceNameLower)} remove");
             
-            DeamonReload();
+            DaemonReload();
             
             var initPath = Path.Combine("/etc", "init.d", serviceNameLower);
             
@@ -237,7 +237,7 @@ namespace Ozeki
             return true;
         }
         
-        public void DeamonReload()
+        public void DaemonReload()
         {
             RunBashCommand("systemctl daemon-reload");
         }

@@ -16,7 +16,7 @@ namespace Ozeki
         private static Object _logLock = new object();
         private static bool _loggingDisabled;
 
-        private static bool delteNeeded = false;
+        private static bool deleteNeeded = false;
         private static String currentMonth;
         private static String currentPath;
 

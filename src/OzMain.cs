@@ -328,7 +328,7 @@ namespace Ozeki
         private static void executeCommandsInBackGround()
         {
             /*
-             *  Regiter all services installed in Data subdirectory.
+             *  Register all services installed in Data subdirectory.
              *  This is because WatchDog will recover services which are not installed by itself
              */
 
@@ -497,15 +497,15 @@ namespace Ozeki
         private static void createRunOnce(OzWindowsService svc)
         {
             OzLogger.Log(LogSource, LogLevel.Information, "Creating run once entry for: " + svc.ServiceName + ", using path: " + svc.BinaryPath);
-            string runOncCommand = Path.Combine(getDataDir(), svc.ServiceName, "RunOnce");
-            if (File.Exists(runOncCommand))
+            string runOnceCommand = Path.Combine(getDataDir(), svc.ServiceName, "RunOnce");
+            if (File.Exists(runOnceCommand))
             {
                 OzLogger.Log(LogSource, LogLevel.Warning, "Could not create run once entry for: " + svc.ServiceName + ". Run once file exists.");
                 return;
             }
 
             string error;
-            if (!OzFileManager.Touch(runOncCommand, svc.BinaryPath, out error))
+            if (!OzFileManager.Touch(runOnceCommand, svc.BinaryPath, out error))
             {
                 OzLogger.Log(LogSource, LogLevel.Warning, "Could not create run once file for: " + svc.ServiceName + ". " + error);
             }
@@ -785,7 +785,7 @@ namespace Ozeki
         }
         #endregion
 
-        #region pulic methods
+        #region public methods
 
         private static bool started = false;
         private static object sync;

@@ -5,7 +5,7 @@ namespace Ozeki
 {
     public class OzWindowsService
     {
-        public String ServiceName; //uniqe id of service like WlanService
+        public String ServiceName; //unique id of service like WlanService
 
         public String DisplayName; // WLAN Service
 

@@ -150,7 +150,7 @@ namespace Ozeki
 
 		private enum ServiceType
 		{
-			KernerDriver = 0x00000001,
+			KernelDriver = 0x00000001,
 			FileSystemDriver = 0x00000002,
 			Adapter = 0x00000004,
 			RecognizerDriver = 0x00000008,
