@@ -110,15 +110,15 @@ namespace Ozeki
                 return false;
             }
 
-            string serviceName2, serviceName3, binaryPath;
+            string serviceNameLower, serviceNameCamelCase, binaryPath;
 
-            if (!tryGetServiceInfo(serviceScriptPath, out serviceName2, out serviceName3, out binaryPath))
+            if (!tryGetServiceInfo(serviceScriptPath, out serviceNameLower, out serviceNameCamelCase, out binaryPath))
             {
                 return false;
             }
             
-            service.DisplayName = serviceName3;
-            service.ServiceName = serviceName3;
+            service.DisplayName = serviceNameCamelCase;
+            service.ServiceName = serviceNameCamelCase;
             service.BinaryPath = binaryPath;
             
             return true;

@@ -242,18 +242,18 @@ namespace Ozeki
         private static bool TryUpdate(OzWindowsService serviceClass)
         {
             string serviceName = serviceClass.ServiceName;
-            string BinaryPath = serviceClass.BinaryPath;
+            string binaryPath = serviceClass.BinaryPath;
 
             if (!OzServiceManager.Instance.TryQueryConfig(serviceName, serviceClass))
                 return false;
 
             OzLogger.Log(LogSource, LogLevel.Information, "Current: " + serviceClass.BinaryPath);
-            if (serviceClass.BinaryPath.ToLowerInvariant() == BinaryPath.ToLowerInvariant())
+            if (serviceClass.BinaryPath.ToLowerInvariant() == binaryPath.ToLowerInvariant())
                 return true;
 
             serviceClass.ServiceName = serviceName;
             serviceClass.DisplayName = serviceName;
-            serviceClass.BinaryPath = BinaryPath;
+            serviceClass.BinaryPath = binaryPath;
 
 
             OzLogger.Log(LogSource, LogLevel.Error, "Trying to update service path.");

@@ -26,7 +26,7 @@ namespace Ozeki
         public static bool DebugMode;
 
         private static StartService _serviceHost;
-        private static OzServiceManagementMode ServiceCreator;
+        private static OzServiceManagementMode ServiceManagementMode;
         private static OzWindowsService _windowsService;
         public static bool ConsoleOpen;
 
@@ -80,7 +80,7 @@ namespace Ozeki
         {
             try
             {
-                switch (ServiceCreator)
+                switch (ServiceManagementMode)
                 {
                     case OzServiceManagementMode.Install:
                         OzLogger.Log(LogSource, LogLevel.Information, "Installing service: VelveFen");
@@ -165,7 +165,7 @@ namespace Ozeki
 
             if (displayHelpMessage) Console.WriteLine(displayHelp());
 
-            if (ServiceCreator != OzServiceManagementMode.None)
+            if (ServiceManagementMode != OzServiceManagementMode.None)
             {
                 ManageService();
                 return;
@@ -218,7 +218,7 @@ namespace Ozeki
         public static void ParseCommandLineParameters(string[] args)
         {
 
-            ServiceCreator = OzServiceManagementMode.None;
+            ServiceManagementMode = OzServiceManagementMode.None;
             Mode = OzRunMode.Service;
 
             foreach (string arg in args)
@@ -243,23 +243,23 @@ namespace Ozeki
                     break;
                 case ("/install"):
                     OzProgram.Mode = OzRunMode.Console;
-                    ServiceCreator = OzServiceManagementMode.Install;
+                    ServiceManagementMode = OzServiceManagementMode.Install;
                     break;
                 case ("/uninstall"):
                     OzProgram.Mode = OzRunMode.Console;
-                    ServiceCreator = OzServiceManagementMode.Uninstall;
+                    ServiceManagementMode = OzServiceManagementMode.Uninstall;
                     break;
                 case ("/start"):
                     OzProgram.Mode = OzRunMode.Console;
-                    ServiceCreator = OzServiceManagementMode.Start;
+                    ServiceManagementMode = OzServiceManagementMode.Start;
                     break;
                 case ("/stop"):
                     OzProgram.Mode = OzRunMode.Console;
-                    ServiceCreator = OzServiceManagementMode.Stop;
+                    ServiceManagementMode = OzServiceManagementMode.Stop;
                     break;
                 case ("/run"):
                     OzProgram.Mode = OzRunMode.Console;
-                    ServiceCreator = OzServiceManagementMode.None;
+                    ServiceManagementMode = OzServiceManagementMode.None;
                     break;
                 case ("/help"):
                     displayHelpMessage = true;
