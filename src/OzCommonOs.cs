@@ -6,8 +6,8 @@ namespace Ozeki
     {
         public static bool IsRunningOnLinux()
         {
-            int p = (int)Environment.OSVersion.Platform;
-            if (p == 4 || p == 6 || p == 128)
+            PlatformID p = Environment.OSVersion.Platform;
+            if (p == PlatformID.Unix || p == PlatformID.MacOSX || (int)p == 128)
             {
                 return true;
             }

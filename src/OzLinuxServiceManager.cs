@@ -136,7 +136,7 @@ namespace Ozeki
             }
             var serviceScript = File.ReadAllText(serviceScriptPath, Encoding.UTF8);
             
-            var lowerServiceNameRegex = new Regex("NAME" + "=(([a-zA-Z0-9]*))" );
+            var lowerServiceNameRegex = new Regex("NAME=([a-zA-Z0-9]*)");
             var lowerServiceNameMatch =  lowerServiceNameRegex.Match(serviceScript);
             if (!lowerServiceNameMatch.Success)
             {
@@ -144,7 +144,7 @@ namespace Ozeki
             }
             serviceNameLower = lowerServiceNameMatch.Groups[1].Value;
             
-            var serviceNameRegex = new Regex("NAME_CC" + "=(([a-zA-Z0-9]*))" );
+            var serviceNameRegex = new Regex("NAME_CC=([a-zA-Z0-9]*)");
             var serviceNameMatch =  serviceNameRegex.Match(serviceScript);
             if (!serviceNameMatch.Success)
             {
@@ -152,7 +152,7 @@ namespace Ozeki
             }
             serviceName = serviceNameMatch.Groups[1].Value;
             
-            var binaryPathRegex = new Regex("BINARY_PATH" + "='(([^'\n]*))" );
+            var binaryPathRegex = new Regex("BINARY_PATH='([^'\n]*)");
             var binaryPathMatch =  binaryPathRegex.Match(serviceScript);
             if (!binaryPathMatch.Success)
             {

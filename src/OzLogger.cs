@@ -76,8 +76,7 @@ namespace Ozeki
 
         private static string getCurrentLogFile()
         {
-            var d = DateTime.Now;
-            var m = d.ToString("MM");
+            var m = DateTime.Now.ToString("MM");
             if (currentMonth == m) return currentPath;
 
             var dir = Path.Combine(OzFileManager.ExeDir(), "Logs");

@@ -680,7 +680,7 @@ namespace Ozeki
 
         private static void OzServiceMonitor_OnServiceStateChange(object sender, OzServiceStateArgs e)
         {
-            OzLogger.Log(LogSource, LogLevel.Debug, "Service state changed. " + e.ServiceName.ToString() + " " + e.ServiceState.ToString());
+            OzLogger.Log(LogSource, LogLevel.Debug, "Service state changed. " + e.ServiceName + " " + e.ServiceState.ToString());
             if (e.ServiceState == OzServiceState.Stopped && e.ServiceName.StartsWith("Ozeki"))
             {
                 doPendingInstallsInBackground();

@@ -144,8 +144,7 @@ namespace Ozeki
                 _windowsService.ServiceName = OzProgram.ServiceName;
                 _windowsService.StartMode = ServiceStartMode.Automatic;
 
-                string mexe = Assembly.GetExecutingAssembly().Location;
-                _windowsService.BinaryPath = mexe;
+                _windowsService.BinaryPath = Assembly.GetExecutingAssembly().Location;
 
                 return _windowsService;
 

@@ -462,7 +462,7 @@ namespace Ozeki
 			try
 			{
 				ServiceState status = GetServiceStatus(service.ServiceName);
-				return (ServiceControllerStatus)(status);
+				return (ServiceControllerStatus)status;
 			}
 			catch(Exception ex)
 			{
